@@ -27,6 +27,8 @@ class Handler(socketserver.BaseRequestHandler):
             kind, data = self.receive()
             if kind is None:
                 break
+            if kind in (1, 3, 0x0E):  # skip ALL_HEADERS
+                data = data[struct.unpack('<I', data[:4])[0]:]
             if kind == 0x12:  # PRELOGIN: VERSION, ENCRYPTION not supported
                 self.send(4, b'\x00\x00\x0b\x00\x06\x01\x00\x11\x00\x01\xff' + bytes([16, 0, 0, 0, 0, 0]) + b'\x02')
             elif kind == 0x10:  # LOGIN7
@@ -34,12 +36,11 @@ class Handler(socketserver.BaseRequestHandler):
                           + token(0xAD, b'\x01\x74\x00\x00\x04' + text('SQL Server') + bytes([16, 0, 0, 0]))
                           + done(0))
             elif kind == 1:  # SQL batch
-                sql = data[struct.unpack('<I', data[:4])[0]:].decode('utf-16-le')
-                self.send(4, self.run(sql, {}))
+                self.send(4, self.run(data.decode('utf-16-le'), {}))
             elif kind == 3:  # RPC
-                self.send(4, self.rpc(data[struct.unpack('<I', data[:4])[0]:]))
+                self.send(4, self.rpc(data))
             elif kind == 0x0E:  # transaction manager request
-                request = struct.unpack('<H', data[struct.unpack('<I', data[:4])[0]:][:2])[0]
+                request = struct.unpack('<H', data[:2])[0]
                 if request == 5:
                     self.db.execute('BEGIN')
                     change = b'\x08\x08' + struct.pack('<Q', id(self)) + b'\x00'
