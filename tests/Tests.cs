@@ -93,7 +93,7 @@ public class DataBaseTests : IClassFixture<SqlServerStandIn>
     {
         Run(db => db.excuteSql("INSERT INTO log VALUES ('kept')"));
         Run(db => db.excuteSql("INSERT INTO log VALUES ('undone'); INSERT INTO missing VALUES (1)"));
-        Assert.Equal(new[] { "kept" }, Array.ConvertAll(Run(db => db.getDataTable("SELECT entry AS name FROM log")).Select(), row => row[0]));
+        Assert.Equal(new[] { "kept" }, Names(Run(db => db.getDataTable("SELECT entry AS name FROM log"))));
     }
 
     [Fact]
