@@ -124,6 +124,7 @@ class Handler(socketserver.BaseRequestHandler):
                     value = None if value is None else str(value).encode('utf-16-le')
                     out += b'\xff\xff' if value is None else struct.pack('<H', len(value)) + value
             out += done(0x11, 0xC1, len(rows))
+        # the last DONE ends the reply: clear its DONE_MORE bit
         return out[:-12] + bytes([out[-12] & 0xFE]) + out[-11:] if out else done(0)
 
     def error(self, message):
