@@ -1,9 +1,6 @@
 using System;
 using System.Data;
 
-/// <summary>
-/// Prints the rows of a SQL text run through DataBase, or, given an Excel file first, through OleDB.
-/// </summary>
 public static class Program
 {
     public static void Main(string[] args)

@@ -74,6 +74,7 @@ public class DataBase : IDisposable
         {
             ConOpen();
             SqlCom.CommandText = sql;
+            SqlCom.CommandType = CommandType.Text;
             SqlCom.Connection = Sqlcon;
             SqlDa.SelectCommand = SqlCom;
 
@@ -95,6 +96,7 @@ public class DataBase : IDisposable
         try
         {
             SqlCom.CommandText = sql;
+            SqlCom.CommandType = CommandType.Text;
             SqlCom.Connection = Sqlcon;
 
             ConOpen();
@@ -129,6 +131,7 @@ public class DataBase : IDisposable
         {
             ConOpen();
             SqlCom.CommandText = sql;
+            SqlCom.CommandType = CommandType.Text;
             SqlCom.Connection = Sqlcon;
             SqlDa.SelectCommand = SqlCom;
 
@@ -204,6 +207,7 @@ public class DataBase : IDisposable
         {
             SqlCom.CommandType = CommandType.StoredProcedure;
             SqlCom.CommandText = storename;
+            SqlCom.Parameters.Clear();
             // Timeout in seconds (500 s, about 8 minutes), for long-running aggregate procedures.
             SqlCom.CommandTimeout = 500;
             // Y is bound to @N1 and M to @Y1, each passed as text.
@@ -215,6 +219,7 @@ public class DataBase : IDisposable
             ConOpen();
 
             SqlDa.SelectCommand = SqlCom;
+            Ds = new DataSet();
             SqlDa.Fill(Ds);
             return Ds.Tables[0];
         }
@@ -233,6 +238,7 @@ public class DataBase : IDisposable
         {
             SqlCom.CommandType = CommandType.StoredProcedure;
             SqlCom.CommandText = storename;
+            SqlCom.Parameters.Clear();
             SqlCom.CommandTimeout = 500;
             SqlCom.Parameters.Add("@ST", SqlDbType.VarChar, 20);
             SqlCom.Parameters.Add("@ET", SqlDbType.VarChar, 20);
@@ -244,6 +250,7 @@ public class DataBase : IDisposable
             // The procedure runs here and again inside Fill, so each call executes it twice.
             SqlCom.ExecuteNonQuery();
             SqlDa.SelectCommand = SqlCom;
+            Ds = new DataSet();
             SqlDa.Fill(Ds);
             return Ds.Tables[0];
         }
@@ -261,6 +268,7 @@ public class DataBase : IDisposable
         {
             SqlCom.CommandType = CommandType.StoredProcedure;
             SqlCom.CommandText = storename;
+            SqlCom.Parameters.Clear();
             SqlCom.CommandTimeout = 500;
             SqlCom.Parameters.Add("@STime", SqlDbType.VarChar,20);
             SqlCom.Parameters.Add("@ETime", SqlDbType.VarChar,20);
@@ -272,6 +280,7 @@ public class DataBase : IDisposable
             // As in GetJNRB5, the procedure runs once here and once more in Fill.
             SqlCom.ExecuteNonQuery();
             SqlDa.SelectCommand = SqlCom;
+            Ds = new DataSet();
             SqlDa.Fill(Ds);
             return Ds.Tables[0];
         }

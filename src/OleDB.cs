@@ -44,8 +44,14 @@ public class OleDB
         Ds = null;
         Ds = new DataSet();
         // A new DataSet each call. Tables[0] throws when the query returns nothing.
-        OleDbDa.Fill(Ds);
-        OleDbcon.Close();
+        try
+        {
+            OleDbDa.Fill(Ds);
+        }
+        finally
+        {
+            OleDbcon.Close();
+        }
         return Ds.Tables[0];
         
     }

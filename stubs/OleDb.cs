@@ -14,10 +14,11 @@ namespace System.Data.OleDb
 
         public void Open()
         {
+            if (File != null) throw new InvalidOperationException("The connection is already open.");
             File = Regex.Match(ConnectionString, "data source=([^;]*)", RegexOptions.IgnoreCase).Groups[1].Value.Trim();
         }
 
-        public void Close() { }
+        public void Close() { File = null; }
     }
 
     public class OleDbCommand

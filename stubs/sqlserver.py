@@ -4,7 +4,7 @@
 import re, socketserver, sqlite3, struct, sys
 
 COLLATION = bytes([9, 4, 0xD0, 0, 0x34])
-PROC = re.compile(r'\s*CREATE\s+PROC(?:EDURE)?\s+(\S+).*?\bAS\b(.*)', re.I | re.S)
+PROC = re.compile(r'\s*CREATE\s+PROC(?:EDURE)?\s+(\S+)(.*?)\bAS\b(.*)', re.I | re.S)
 
 def text(s, size=1):  # B_VARCHAR or US_VARCHAR
     return (len(s)).to_bytes(size, 'little') + s.encode('utf-16-le')
@@ -22,7 +22,7 @@ def statements(sql):  # split on ; outside quotes
 class Handler(socketserver.BaseRequestHandler):
     def handle(self):
         self.db = sqlite3.connect(sys.argv[1], isolation_level=None)
-        self.db.execute('CREATE TABLE IF NOT EXISTS procedures (name TEXT PRIMARY KEY, body TEXT)')
+        self.db.execute('CREATE TABLE IF NOT EXISTS procedures (name TEXT PRIMARY KEY, params TEXT, body TEXT)')
         while True:
             kind, data = self.receive()
             if kind is None:
@@ -95,15 +95,17 @@ class Handler(socketserver.BaseRequestHandler):
             values.append((key, value))
         if name is None:  # statement, declarations, then the parameters
             return self.run(values[0][1], dict(values[2:]))
-        row = self.db.execute('SELECT body FROM procedures WHERE name = ?', (name,)).fetchone()
+        row = self.db.execute('SELECT params, body FROM procedures WHERE name = ?', (name,)).fetchone()
         if row is None:
             return self.error('Could not find stored procedure ' + name)
-        return self.run(row[0], dict(values))
+        if not {key for key, _ in values} <= set(re.findall(r'@(\w+)', row[0])):
+            return self.error(name + ' has too many arguments specified')
+        return self.run(row[1], dict(values))
 
     def run(self, sql, params):
         procedure = PROC.match(sql)
         if procedure:
-            self.db.execute('INSERT OR REPLACE INTO procedures VALUES (?, ?)', procedure.groups())
+            self.db.execute('INSERT OR REPLACE INTO procedures VALUES (?, ?, ?)', procedure.groups())
             return done(0)
         out = b''
         for statement in statements(sql):

@@ -6,9 +6,6 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
-/// <summary>
-/// Starts the SQL Server stand-in on the port of "sqlcon", with a table and three procedures.
-/// </summary>
 public class SqlServerStandIn : IDisposable
 {
     private Process server;
@@ -37,9 +34,6 @@ public class SqlServerStandIn : IDisposable
 
 public class DataBaseTests : IClassFixture<SqlServerStandIn>
 {
-    /// <summary>
-    /// Runs one call as a page does: a new instance, disposed after.
-    /// </summary>
     internal static T Run<T>(Func<DataBase, T> call)
     {
         using (DataBase db = new DataBase())
@@ -99,10 +93,17 @@ public class DataBaseTests : IClassFixture<SqlServerStandIn>
     [Fact]
     public void StoredProceduresBindTheirTwoValues()
     {
-        Assert.Equal(new[] { "Li", "Zhao" }, Names(Run(db => db.GetTJKJ("byN1", "ICU", "30"))));
-        Assert.Equal(new[] { "Li" }, Names(Run(db => db.GetJNRB5("byST", "ICU", "40"))));
-        Assert.Equal(new[] { "Wang" }, Names(Run(db => db.GetNHFXQD("bySTime", "ER", "20"))));
         Assert.Throws<SqlException>(() => Run(db => db.GetTJKJ("missing", "ICU", "30")));
+        using (DataBase db = new DataBase())
+        {
+            Assert.Equal(new[] { "Li", "Zhao" }, Names(db.GetTJKJ("byN1", "ICU", "30")));
+            Assert.Equal(new[] { "Wang" }, Names(db.GetTJKJ("byN1", "ER", "20")));
+            Assert.Equal("Zhao", db.GetSingleValue("SELECT name FROM staff ORDER BY name"));
+            Assert.Equal(new[] { "Li" }, Names(db.GetJNRB5("byST", "ICU", "40")));
+            Assert.Equal(3, db.Getds("SELECT name FROM staff").Tables[0].Rows.Count);
+            Assert.Equal(new[] { "Wang" }, Names(db.GetNHFXQD("bySTime", "ER", "20")));
+            Assert.Equal(3, db.getDataTable("SELECT name FROM staff").Rows.Count);
+        }
     }
 }
 
@@ -111,8 +112,9 @@ public class OleDBTests
     [Fact]
     public void GetDataTableReadsTheSheetRowsThatTheSelectNames()
     {
-        DataTable table = new OleDB(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "staff.xls"))
-            .getDataTable("SELECT Name, Age FROM [Sheet1$] WHERE Dept = 'ICU'");
+        OleDB sheet = new OleDB(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "staff.xls"));
+        Assert.ThrowsAny<Exception>(() => sheet.getDataTable("SELECT * FROM [Sheet9$]"));
+        DataTable table = sheet.getDataTable("SELECT Name, Age FROM [Sheet1$] WHERE Dept = 'ICU'");
         Assert.Equal("Name", table.Columns[0].ColumnName);
         Assert.Equal(new object[] { "Zhao", "35" }, table.Rows[1].ItemArray);
         Assert.Equal(2, table.Rows.Count);
